@@ -11,6 +11,8 @@ namespace VELLAREN.GTK.Service;
 internal class Program
 {
     private const string DBusConfigFilePath = "/opt/awsvpnclient/awsvpnclient-dbus.conf";
+    internal const string DBusAddress = "unix:abstract=awsvpnclient";
+    internal const string DBusServiceName = "com.amazon.awsvpnclient.AwsVpnClientService";
     private static Process? _dbusDaemonProcess;
 
     private static async Task Main(string[] args)
@@ -42,16 +44,16 @@ internal class Program
 
         await StartDBusDaemonAsync(shutdownSource);
         // Start() returns before the daemon listens, so connecting straight away could fail.
-        await WaitForDBusDaemonAsync("unix:abstract=awsvpnclient");
+        await WaitForDBusDaemonAsync(DBusAddress);
 
-        using var connection = new Connection("unix:abstract=awsvpnclient");
+        using var connection = new Connection(DBusAddress);
         await connection.ConnectAsync();
 
         // Handlers must be registered before the name is requested, or early callers could reach
         // an object with no handlers.
         connection.AddMethodHandler(new VELLAREN.GTK.Service.DBus.OvpnGtkService());
 
-        await Utils.DBusUtils.RequestDBusServiceNameAsync("com.amazon.awsvpnclient.AwsVpnClientService", connection);
+        await Utils.DBusUtils.RequestDBusServiceNameAsync(DBusServiceName, connection);
         Log.Debug($"OpenVPN GTK service server started successfully and listening with DBus name {connection.UniqueName}");
 
         // Wait for shutdown
@@ -69,7 +71,7 @@ internal class Program
         var psi = new ProcessStartInfo
         {
             FileName = "/usr/bin/dbus-daemon",
-            Arguments = $"--config-file {DBusConfigFilePath} --address=unix:abstract=awsvpnclient --nofork --nopidfile --print-address",
+            Arguments = $"--config-file {DBusConfigFilePath} --address={DBusAddress} --nofork --nopidfile --print-address",
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,

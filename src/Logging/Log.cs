@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using Serilog;
 
-namespace VELLAREN.GTK.Service.Logging
+namespace VELLAREN.Core.Logging
 {
     /// <summary>
     /// Static wrapper over Serilog's shared static logger that prefixes each message with the
