@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using VELLAREN.Core.Logging;
 using Tmds.DBus.Protocol;
 
@@ -41,6 +42,8 @@ internal class Program
         {
             StopDBusDaemon();
         };
+        // Since .NET 10, SIGTERM no longer raises ProcessExit; exiting here does.
+        using var sigtermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => Environment.Exit(0));
 
         await StartDBusDaemonAsync(shutdownSource);
         // Start() returns before the daemon listens, so connecting straight away could fail.
@@ -81,11 +84,6 @@ internal class Program
         _dbusDaemonProcess = new Process { StartInfo = psi };
         _dbusDaemonProcess.Start();
 
-        // The output handlers are attached after reading starts, so the first lines printed can be
-        // missed.
-        _dbusDaemonProcess.BeginOutputReadLine();
-        _dbusDaemonProcess.BeginErrorReadLine();
-
         _dbusDaemonProcess.OutputDataReceived += (_, e) =>
         {
             if (!string.IsNullOrEmpty(e.Data)) Log.Debug($"[dbus-daemon stdout] {e.Data}");
@@ -95,6 +93,9 @@ internal class Program
         {
             if (!string.IsNullOrEmpty(e.Data)) Log.Error($"[dbus-daemon stderr] {e.Data}");
         };
+
+        _dbusDaemonProcess.BeginOutputReadLine();
+        _dbusDaemonProcess.BeginErrorReadLine();
 
         // Without this, Exited never fires and shutdownSource never completes.
         _dbusDaemonProcess.EnableRaisingEvents = true;
