@@ -26,8 +26,9 @@ internal class Program
         catch (Exception e)
         {
             // Any startup failure, including the readiness timeout, ends up here, so Main returns
-            // normally and the process exits.
+            // normally and the process exits with a failure code.
             Log.Error("Error occurred when starting OpenVPN GTK service", e);
+            Environment.ExitCode = 1;
         }
     }
 

@@ -32,4 +32,21 @@ public class SigtermTests
             }
         }
     }
+
+    [Fact]
+    public async Task AStartWithoutTheBusConfigExitsWithAFailureCode()
+    {
+        const string configPath = "/opt/awsvpnclient/awsvpnclient-dbus.conf";
+        File.Move(configPath, configPath + ".moved");
+        try
+        {
+            using var service = Process.Start("dotnet", [Path.Combine(AppContext.BaseDirectory, "VELLAREN.GTK.Service.dll")]);
+            await service.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.NotEqual(0, service.ExitCode);
+        }
+        finally
+        {
+            File.Move(configPath + ".moved", configPath);
+        }
+    }
 }
