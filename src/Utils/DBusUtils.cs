@@ -47,8 +47,7 @@ public static class DBusUtils
                     flags: Tmds.DBus.Protocol.MessageFlags.None);
 
                 writer.WriteString(serviceName);
-                // Value 3 combines both flags named here.
-                writer.WriteUInt32(3); // DBUS_NAME_FLAG_ALLOW_REPLACEMENT | DBUS_NAME_FLAG_REPLACE_EXISTING
+                writer.WriteUInt32(NameFlag.AllowReplacement | NameFlag.ReplaceExisting);
                 return writer.CreateMessage();
             }
         }
