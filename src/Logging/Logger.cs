@@ -21,7 +21,7 @@ public static class Logger
     /// 1 MiB per file; with rollOnFileSizeLimit a new file starts when it is reached, and at most
     /// 31 files are kept.
     /// </summary>
-    private const int RetainedFileSizeLimitBytes = 1048576;
+    private const int FileSizeLimitBytes = 1048576;
     
     
     /// <summary>
@@ -42,7 +42,7 @@ public static class Logger
             .MinimumLevel.ControlledBy(levelSwitch)
             .WriteTo.File(logFilePath,
                 outputTemplate: OutputTemplate,
-                fileSizeLimitBytes: RetainedFileSizeLimitBytes,
+                fileSizeLimitBytes: FileSizeLimitBytes,
                 rollingInterval: RollingInterval.Day,
                 rollOnFileSizeLimit: true,
                 retainedFileCountLimit: RetainedFileCountLimit)
@@ -53,17 +53,17 @@ public static class Logger
         
         try
         {
-            int exitCode = LogFileUtil.ChangeFileOwnership(userLogsFolder, sanitizedUsername);
+            int ownershipExitCode = LogFileUtil.ChangeFileOwnership(userLogsFolder, sanitizedUsername);
             // Passed as 700; whether it is read as octal depends on LogFileUtil.
-            int exitCode2 = LogFileUtil.ChangeFilePermissions(userLogsFolder, 700);
-            if (exitCode != 0)
+            int folderPermissionsExitCode = LogFileUtil.ChangeFilePermissions(userLogsFolder, 700);
+            if (ownershipExitCode != 0)
             {
-                Log.Logger.Error($"File ownership change exit code: {exitCode}");
+                Log.Logger.Error($"File ownership change exit code: {ownershipExitCode}");
             }
 
-            if (exitCode2 != 0)
+            if (folderPermissionsExitCode != 0)
             {
-                Log.Logger.Error($"File permission change exit code: {exitCode2}");
+                Log.Logger.Error($"File permission change exit code: {folderPermissionsExitCode}");
             }
 
             // Only files that already exist are restricted; files created later by rolling keep
@@ -71,8 +71,8 @@ public static class Logger
             string[] logFiles = Directory.GetFiles(userLogsFolder, "*.log", SearchOption.AllDirectories);
             foreach (string file in logFiles)
             {
-                int exitCode3 = LogFileUtil.ChangeFilePermissions(file, 600);
-                if (exitCode3 != 0)
+                int filePermissionsExitCode = LogFileUtil.ChangeFilePermissions(file, 600);
+                if (filePermissionsExitCode != 0)
                 {
                     Log.Logger.Error($"Failed to change permissions on file {file}");
                 }
