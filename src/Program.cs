@@ -55,7 +55,7 @@ internal class Program
 
         // Handlers must be registered before the name is requested, or early callers could reach
         // an object with no handlers.
-        connection.AddMethodHandler(new VELLAREN.GTK.Service.DBus.OvpnGtkService());
+        connection.AddMethodHandler(new DBus.OvpnGtkService());
 
         await Utils.DBusUtils.RequestDBusServiceNameAsync(DBusServiceName, connection);
         Log.Debug($"OpenVPN GTK service server started successfully and listening with DBus name {connection.UniqueName}");
@@ -103,7 +103,7 @@ internal class Program
         _dbusDaemonProcess.Exited += (_, _) =>
         {
             Log.Debug("dbus-daemon exited. Shutting down service");
-            _dbusDaemonProcess = null!;
+            _dbusDaemonProcess = null;
             shutdownSource.TrySetResult(null);
         };
     }
