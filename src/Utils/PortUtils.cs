@@ -15,7 +15,6 @@ namespace VELLAREN.GTK.Service.Utils
         public static HashSet<int> GetPidsListeningOnPort(int port)
         {
             Log.Debug($"Getting all PIDs listening on port: {port}");
-            var pidsListening = new HashSet<int>();
 
             var process = new Process
             {
@@ -32,9 +31,8 @@ namespace VELLAREN.GTK.Service.Utils
             using (process)
             {
                 var lsofOutput = ProcessUtils.StartAndReadProcessOutput(process).Item1;
-                pidsListening = ExtractPidsFromLsofOutput(lsofOutput);
+                return ExtractPidsFromLsofOutput(lsofOutput);
             }
-            return pidsListening;
         }
 
         /// <summary>
@@ -90,10 +88,10 @@ namespace VELLAREN.GTK.Service.Utils
         {
             Log.Debug("Extracting PIDs from lsof output");
             var pidsSet = new HashSet<int>();
-            var pidsList =  Regex.Split(lsofOutput, "\r\n|\r|\n");
+            var pidsList = Regex.Split(lsofOutput, "\r\n|\r|\n");
             foreach (var pidAsStr in pidsList)
             {
-                if (Int32.TryParse(pidAsStr, out int pidInt))
+                if (int.TryParse(pidAsStr, out int pidInt))
                 {
                     Log.Debug($"Extracted PID: {pidInt}");
                     pidsSet.Add(pidInt);
